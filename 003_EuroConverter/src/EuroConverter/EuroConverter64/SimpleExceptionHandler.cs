@@ -1,0 +1,17 @@
+using System;
+using Telbebex.Framework.Core.Interfaces.Common;
+
+namespace Telbebex.Accounting.EuroConverter64
+{
+	/// <summary>
+	/// Проста имплементация на ICustomExceptionHandler, която не показва диалогови прозорци.
+	/// </summary>
+	internal class SimpleExceptionHandler : Framework.Core.Interfaces.Common.ICustomExceptionHandler
+	{
+		public bool HandleException(Exception exception, string policyName)
+		{
+			// В подножен процес не показваме UI за грешки
+			return false;
+		}
+	}
+}
