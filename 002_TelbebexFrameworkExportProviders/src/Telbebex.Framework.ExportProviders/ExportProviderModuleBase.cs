@@ -1,7 +1,7 @@
 using Telbebex.Framework.Core.Interfaces.Services;
 using Telbebex.Framework.ExportProviders.Services;
 using Microsoft.Practices.Composite.Modularity;
-using Microsoft.Practices.Unity;
+using Unity;
 using Telbebex.Framework.Modules.ExportProviders.Services;
 
 namespace Telbebex.Framework.ExportProviders

@@ -73,6 +73,15 @@ namespace Telbebex.Framework.ExportProviders.ViewModel
                 case "WithoutSeparator":
                     decimalSeparator = DecimalSeparator.WithoutSeparator;
                     break;
+                case "CommaWithout":
+                    decimalSeparator = DecimalSeparator.CommaWithout;
+                    break;
+                case "Dot":
+                    decimalSeparator = DecimalSeparator.Dot;
+                    break;
+                case "DotWithout":
+                    decimalSeparator = DecimalSeparator.DotWithout;
+                    break;
                 case "NA":
                     decimalSeparator = DecimalSeparator.NA;
                     break;
@@ -90,6 +99,9 @@ namespace Telbebex.Framework.ExportProviders.ViewModel
                     break;
                 case "Center":
                     aligment = AligmentType.Center;
+                    break;
+                case "FixedLength":
+                    aligment = AligmentType.FixedLength;
                     break;
                 case "NoAligment":
                     aligment = AligmentType.NoAligment;

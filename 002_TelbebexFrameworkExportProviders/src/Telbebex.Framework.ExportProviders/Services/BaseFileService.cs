@@ -10,10 +10,8 @@ namespace Telbebex.Framework.ExportProviders.Services
 	using Telbebex.Framework.Core.Common;
 	using Telbebex.Framework.Core.Interfaces.Services;
 	using Telbebex.Framework.Core.Interfaces.Visual;
-	using Telbebex.Framework.Core.Visual;
 	using Telbebex.Framework.Translation;
-	using Telbebex.Framework.Translation.ViewModel;
-	using Microsoft.Practices.Unity;
+	using Unity;
 	using Microsoft.Win32;
 
 	/// <summary>

@@ -21,7 +21,7 @@ namespace Telbebex.Framework.Modules.ExportProviders.Services
 
         #region Public methodss
 
-        [Microsoft.Practices.Unity.InjectionConstructor]
+        [Unity.InjectionConstructor]
         public XMLProviderService(XElement xmlElement)
         {
             this.xmlElement = xmlElement;

@@ -1,0 +1,8 @@
+// Stand-in for Prism's Composite Application Library (Microsoft.Practices.Composite), which is not served here.
+namespace Microsoft.Practices.Composite.Modularity
+{
+    public interface IModule
+    {
+        void Initialize();
+    }
+}
