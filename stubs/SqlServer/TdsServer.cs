@@ -19,9 +19,9 @@ namespace SqlServerStandIn
         public TdsServer(int port, string database, IEnumerable<string> scripts)
         {
             this.database = database;
-            using (var connection = Open())
+            foreach (var script in scripts)
             {
-                foreach (var script in scripts)
+                using (var connection = Open())
                 {
                     foreach (var statement in Split(File.ReadAllText(script)))
                     {

@@ -46,7 +46,6 @@ namespace SqlServerStandIn
             try
             {
                 using (client)
-                using (db = server.Open())
                 {
                     byte type;
                     while ((type = ReadMessage()) != 0)
@@ -71,6 +70,7 @@ namespace SqlServerStandIn
                         Flush();
                     }
                 }
+                db?.Dispose();
             }
             catch (IOException)
             {
@@ -137,6 +137,15 @@ namespace SqlServerStandIn
 
         private void Login()
         {
+            try
+            {
+                db = server.Open();
+            }
+            catch (Exception)
+            {
+                Error("Cannot open database \"" + server.DatabaseName + "\" requested by the login. The login failed.");
+                return;
+            }
             EnvChange(1, BVarChar(server.DatabaseName), BVarChar("master"));
             EnvChange(7, new byte[] { 5 }.Concat(Collation).ToArray(), new byte[] { 0 });
             EnvChange(4, BVarChar(PacketSize.ToString()), BVarChar(PacketSize.ToString()));
@@ -257,7 +266,12 @@ namespace SqlServerStandIn
                         return new List<string>();
                     }
                     var names = Enumerable.Range(0, reader.FieldCount).Select(reader.GetName).ToList();
-                    var types = Enumerable.Range(0, reader.FieldCount).Select(i => ColumnType(reader.GetFieldType(i), reader.GetDataTypeName(i))).ToList();
+                    var rows = new List<object[]>();
+                    while (reader.Read())
+                    {
+                        rows.Add(names.Select((n, i) => reader.IsDBNull(i) ? null : reader.GetValue(i)).ToArray());
+                    }
+                    var types = names.Select((n, i) => ColumnType(rows.Select(r => r[i]).FirstOrDefault(v => v != null)?.GetType() ?? reader.GetFieldType(i), reader.GetDataTypeName(i))).ToList();
                     writer.Write((byte)0x81);
                     writer.Write((ushort)names.Count);
                     for (int i = 0; i < names.Count; i++)
@@ -267,13 +281,12 @@ namespace SqlServerStandIn
                         WriteTypeInfo(types[i]);
                         writer.Write(BVarChar(names[i]));
                     }
-                    int rows = 0;
-                    for (; reader.Read(); rows++)
+                    foreach (var row in rows)
                     {
                         writer.Write((byte)0xD1);
-                        for (int i = 0; i < names.Count; i++) WriteValue(types[i], reader.IsDBNull(i) ? null : reader.GetValue(i));
+                        for (int i = 0; i < names.Count; i++) WriteValue(types[i], row[i]);
                     }
-                    Done(doneToken, 0x11, rows, 0xC1);
+                    Done(doneToken, 0x11, rows.Count, 0xC1);
                     return names;
                 }
             }

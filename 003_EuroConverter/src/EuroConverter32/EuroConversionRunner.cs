@@ -27,8 +27,10 @@ using Telbebex.Framework.DatabaseServices.Model.LINQ;
 using Telbebex.Framework.ShellServices.Services;
 using Telbebex.Framework.WebServices.Services;
 using Microsoft.Practices.Composite.Events;
-using Microsoft.Practices.ServiceLocation;
-using Microsoft.Practices.Unity;
+using CommonServiceLocator;
+using Unity;
+using Unity.Lifetime;
+using Unity.ServiceLocation;
 using Newtonsoft.Json;
 
 namespace Telbebex.Accounting.EuroConverter64
