@@ -6,8 +6,6 @@ namespace Telbebex.Accounting.Core.Interfaces.Model
     public interface IFinancialYear
     {
         int FinancialYearID { get; }
-
-        int Year { get; }
     }
 
     public interface IProduct

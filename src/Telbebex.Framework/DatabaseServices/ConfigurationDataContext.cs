@@ -21,9 +21,6 @@ namespace Telbebex.Framework.DatabaseServices.Model.LINQ
     {
         [Column(IsPrimaryKey = true, IsDbGenerated = true)]
         public int UserID { get; set; }
-
-        [Column]
-        public string Name { get; set; }
     }
 
     [Table(Name = "Configurations")]

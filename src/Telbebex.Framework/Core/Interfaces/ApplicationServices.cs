@@ -24,8 +24,6 @@ namespace Telbebex.Framework.Core.Interfaces.Model
     public interface IUser
     {
         int UserID { get; }
-
-        string Name { get; }
     }
 }
 

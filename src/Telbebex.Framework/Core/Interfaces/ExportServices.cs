@@ -10,11 +10,7 @@ namespace Telbebex.Framework.Core.Interfaces.Services
 	/// </summary>
 	public interface IXMLProviderService
 	{
-		string GetXMLAttributeValue(string attributeName);
-
 		IList<IDictionary<string, object>> FormatDictionaryValues(IList<IDictionary<string, object>> dictionaries);
-
-		string FormatField(string field, string fieldType, AligmentType aligment, DecimalSeparator separator, int length, string format, char padSymbol, string defaultValue);
 	}
 
 	/// <summary>
