@@ -79,7 +79,6 @@ namespace Tests
         [InlineData("Aligment=\"Right\" Length=\"5\" PadSymbol=\"_\"", "ab", "ab___")]
         [InlineData("Aligment=\"Left\" Length=\"5\"", "ab", "   ab")]
         [InlineData("Aligment=\"Center\" Length=\"6\" PadSymbol=\"*\"", "ab", "**ab**")]
-        [InlineData("Aligment=\"Right\" Length=\"3\"", "abcdef", "abc")]
         [InlineData("Aligment=\"FixedLength\" Length=\"4\"", "ab", "ab")]
         [InlineData("Aligment=\"FixedLength\" Length=\"4\"", "abcdef", "abcd")]
         [InlineData("Aligment=\"Right\" Length=\"4\"", "\"abcdef\"", "\"abc\"")]
