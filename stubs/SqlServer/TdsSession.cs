@@ -426,8 +426,7 @@ namespace SqlServerStandIn
                     int days = data[start + size - 3] | data[start + size - 2] << 8 | data[start + size - 1] << 16;
                     return new DateTime(1, 1, 1).AddDays(days).AddTicks(units * (long)Math.Pow(10, 7 - info.Scale));
                 case 0x6A: case 0x6C:
-                    var value = new decimal(BitConverter.ToInt32(data, start + 1), size > 5 ? BitConverter.ToInt32(data, start + 5) : 0, size > 9 ? BitConverter.ToInt32(data, start + 9) : 0, data[start] == 0, info.Scale);
-                    return value;
+                    return new decimal(BitConverter.ToInt32(data, start + 1), size > 5 ? BitConverter.ToInt32(data, start + 5) : 0, size > 9 ? BitConverter.ToInt32(data, start + 9) : 0, data[start] == 0, info.Scale);
                 default:
                     return data.Skip(start).Take(size).ToArray();
             }

@@ -14,7 +14,7 @@ namespace Telbebex.Accounting.Modules.DatabaseServices.Model.LINQ
             LoadOptions = options;
         }
 
-        public AccountInitialBalance AddInitialBalance(int financialYearId, int accountId, int? documentId, int? companyId, decimal amount, decimal refAmount, decimal? currencyAmount)
+        public void AddInitialBalance(int financialYearId, int accountId, int? documentId, int? companyId, decimal amount, decimal refAmount, decimal? currencyAmount)
         {
             var accounting = new Accounting { FinancialYearID = financialYearId, DocumentID = documentId, CompanyID = companyId, IsInitialBalance = true };
             var detail = new AccountingDetail { Accounting = accounting, AccountID = accountId, Amount = amount, RefAmount = refAmount };
@@ -27,7 +27,6 @@ namespace Telbebex.Accounting.Modules.DatabaseServices.Model.LINQ
                 detail.AccountingCurrencyDetail = new AccountingCurrencyDetail { AccountingDetail = detail, CurrencyAmount = currencyAmount.Value };
                 GetTable<AccountingCurrencyDetail>().InsertOnSubmit(detail.AccountingCurrencyDetail);
             }
-            return balance;
         }
     }
 }
