@@ -1,5 +1,7 @@
 using System;
+using System.Data.SqlClient;
 using System.IO;
+using System.Threading;
 using Microsoft.Office.Interop.Excel;
 using SqlServerStandIn;
 using Telbebex.Accounting.Modules.RTDServer;
@@ -7,11 +9,12 @@ using Xunit;
 
 namespace Tests
 {
-    public class RtdServerTests : IDisposable
+    public class RtdServerTests : IDisposable, IRTDUpdateEvent
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
         private readonly TdsServer database;
         private readonly Server server;
+        private readonly ManualResetEventSlim notified = new ManualResetEventSlim();
 
         public RtdServerTests()
         {
@@ -21,7 +24,7 @@ namespace Tests
                 "<Configuration><ApplicationConnectionString>" + database.ConnectionString + "</ApplicationConnectionString></Configuration>");
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
             server = new Server();
-            server.ServerStart(null);
+            server.ServerStart(this);
         }
 
         public void Dispose()
@@ -29,6 +32,17 @@ namespace Tests
             server.ServerTerminate();
             database.Dispose();
             Directory.Delete(folder, true);
+        }
+
+        public int HeartbeatInterval { get; set; }
+
+        public void UpdateNotify()
+        {
+            notified.Set();
+        }
+
+        public void Disconnect()
+        {
         }
 
         private object Connect(int topic, params string[] strings)
@@ -42,12 +56,19 @@ namespace Tests
         public void QueryReturnsOneValueWithItsParametersAndRefreshes()
         {
             Assert.Equal("Разплащателна сметка", Connect(7, "select name from accounts where number = '@' and balance > @", "503", "100"));
+            using (var connection = new SqlConnection(database.ConnectionString))
+            using (var command = new SqlCommand("update accounts set name = 'Банкова сметка' where number = '503'", connection))
+            {
+                connection.Open();
+                command.ExecuteNonQuery();
+            }
 
+            Assert.True(notified.Wait(TimeSpan.FromSeconds(10)));
             int count = 0;
             var refreshed = server.RefreshData(ref count);
             Assert.Equal(1, count);
             Assert.Equal(7, refreshed.GetValue(0, 0));
-            Assert.Equal("Разплащателна сметка", refreshed.GetValue(1, 0));
+            Assert.Equal("Банкова сметка", refreshed.GetValue(1, 0));
 
             server.DisconnectData(7);
             server.RefreshData(ref count);

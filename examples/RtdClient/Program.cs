@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using Microsoft.Office.Interop.Excel;
 using Telbebex.Accounting.Modules.RTDServer;
 
@@ -7,10 +8,13 @@ namespace RtdClient
     // Does Excel's part for =RTD("DeltaPro";;query;parameters...): RtdClient "query" [parameter ...]
     class Program : IRTDUpdateEvent
     {
+        private static readonly ManualResetEvent updated = new ManualResetEvent(false);
+
         public int HeartbeatInterval { get; set; }
 
         public void UpdateNotify()
         {
+            updated.Set();
         }
 
         public void Disconnect()
@@ -31,6 +35,7 @@ namespace RtdClient
             bool getNewValues = false;
             Console.WriteLine(server.ConnectData(1, ref strings, ref getNewValues));
 
+            updated.WaitOne();
             int topicCount = 0;
             var refreshed = server.RefreshData(ref topicCount);
             Console.WriteLine("refresh: " + refreshed.GetValue(1, 0));

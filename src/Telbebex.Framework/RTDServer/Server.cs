@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using Microsoft.Office.Interop.Excel;
 
 namespace Telbebex.Framework.RTDServer
@@ -14,11 +15,13 @@ namespace Telbebex.Framework.RTDServer
         protected IParser parser;
 
         private IRTDUpdateEvent callback;
+        private Timer timer;
         private readonly Dictionary<int, Array> topics = new Dictionary<int, Array>();
 
         public int ServerStart(IRTDUpdateEvent callbackObject)
         {
             callback = callbackObject;
+            timer = new Timer(state => callback?.UpdateNotify(), null, 2000, 2000);
             return 1;
         }
 
@@ -53,6 +56,8 @@ namespace Telbebex.Framework.RTDServer
 
         public void ServerTerminate()
         {
+            timer?.Dispose();
+            timer = null;
             topics.Clear();
             callback = null;
         }
