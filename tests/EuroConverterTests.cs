@@ -222,5 +222,21 @@ namespace Tests
             Assert.Equal(new[] { "7" }, Rows("SELECT AccountingID FROM Accountings WHERE FinancialYearID = 2"));
             Assert.Equal(new[] { "15|1" }, Rows("SELECT COUNT(*), (SELECT COUNT(*) FROM AccountingCurrencyDetails) FROM AccountingDetails"));
         }
+
+        [Fact]
+        public void ConclusionOfAEuroYearCarriesItsEuroBalances()
+        {
+            Rows("INSERT INTO FinancialYears (Year) VALUES (2027)");
+            Rows("UPDATE Accounts SET MappedAccountID = AccountID + 6 WHERE IsEuro = 0");
+            var container = Container();
+            var accounting = container.Resolve<IAccountingDatabaseService>();
+            var service = new AccountingService(container);
+
+            service.UpdateWrongAccountingsToEuroChart();
+            service.ConcludeFinancialYear(accounting.GetFinancialYear(2026), accounting.GetFinancialYear(2027));
+
+            Assert.Equal(new[] { "7|10|1|50.00|0.00", "8|10|1|0.00|50.00" }, Rows("SELECT b.AccountID, b.DocumentID, b.CompanyID, d.Amount, d.RefAmount FROM AccountInitialBalances b " +
+                "JOIN AccountingDetails d ON d.AccountingID = b.AccountingID WHERE b.FinancialYearID = 3 ORDER BY b.AccountID"));
+        }
     }
 }

@@ -461,7 +461,7 @@ namespace Telbebex.Accounting.EuroConverter64
             var newBalancesAccountingDetails = accountingDatabaseService
                 .GetInitialBalanceAccountingDetailsWithCurrencyDetails(accountingIdsHashSet, financialYear, true);
 
-            var accountingDetailsByAccountingId = oldBalancesAccountingDetailsById.Concat(newBalancesAccountingDetails)
+            var accountingDetailsByAccountingId = oldBalancesAccountingDetailsById.Concat(newBalancesAccountingDetails.Where(d => !oldBalancesAccountingDetailsById.ContainsKey(d.Key)))
                 .ToDictionary(gvp => gvp.Key, gvp => gvp.Value);
 
             var oldInitialBalanceKeysMap = oldInitialBalances.ToDictionary(

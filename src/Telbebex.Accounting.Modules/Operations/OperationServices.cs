@@ -65,10 +65,11 @@ namespace Telbebex.Accounting.Modules.Operations.Services
             {
                 return;
             }
-            container.Resolve<IAccountingDatabaseService>().DeleteAccountInitialBalancesWithStoredProcedure(toFinancialYear, false);
+            var isEuro = ((FinancialYear)fromFinancialYear).Year >= 2026;
+            container.Resolve<IAccountingDatabaseService>().DeleteAccountInitialBalancesWithStoredProcedure(toFinancialYear, isEuro);
 
             var balances = Context.GetTable<AccountingDetail>()
-                .Where(d => d.Accounting.FinancialYearID == fromFinancialYear.FinancialYearID && !d.Account.IsEuro)
+                .Where(d => d.Accounting.FinancialYearID == fromFinancialYear.FinancialYearID && d.Account.IsEuro == isEuro)
                 .Select(d => new { d.AccountID, d.Accounting.DocumentID, d.Accounting.CompanyID, d.Amount, d.RefAmount, Currency = (decimal?)d.AccountingCurrencyDetail.CurrencyAmount })
                 .ToList()
                 .GroupBy(d => new { d.AccountID, d.DocumentID, d.CompanyID })
