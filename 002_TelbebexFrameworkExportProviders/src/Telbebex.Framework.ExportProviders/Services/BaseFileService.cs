@@ -111,9 +111,9 @@ namespace Telbebex.Framework.ExportProviders.Services
 					fileSize = stackByteArray.Length;
 				}
 
-				resultByteArray = Combine(stackByteArray, Encoding.Default.GetBytes(value));
+				resultByteArray = Combine(stackByteArray, Encoding.GetEncoding(866).GetBytes(value));
 
-				resultString = Encoding.Default.GetString(resultByteArray);
+				resultString = Encoding.GetEncoding(866).GetString(resultByteArray);
 				this.WriteToFile(fileToSave, resultString, encodingType, false);
 			}
 
@@ -284,7 +284,7 @@ namespace Telbebex.Framework.ExportProviders.Services
 			{
 				using (FileStream outputFile = new FileStream(fileName, append ? FileMode.Append : FileMode.Create))
 				{
-					outputFile.Write(Encoding.GetEncoding(1251).GetBytes(fileText), 0, fileText.Length);
+					outputFile.Write(Encoding.GetEncoding(866).GetBytes(fileText), 0, fileText.Length);
 				}
 			}
 			catch (IOException)

@@ -242,7 +242,7 @@ namespace Telbebex.Framework.ExportProviders.Services
 			{
 				foreach (var pattenFacet in pattenFacets)
 				{
-					if (!Regex.IsMatch(valueToBeValidated, pattenFacet.Value))
+					if (!Regex.IsMatch(valueToBeValidated, @"\A(?:" + pattenFacet.Value + @")\z"))
 					{
 						this.validationResults.Add(new ValidationResult(ErrorLevel.Error, string.Format(Translator.GetString("strTheStringDoesNotMatchThePatern"), Translator.GetString($"strAbsence{propertyName}"), this, propertyName)));
 						result = false;
@@ -318,12 +318,12 @@ namespace Telbebex.Framework.ExportProviders.Services
 			if (facets.Any())
 			{
 				string[] split = valueToBeValidated.Split('.', ',');
-				if (split.Length == 2)
+				if (split.Length == 2 || (split.Length == 1 && decimal.TryParse(valueToBeValidated, out _)))
 				{
 					foreach (var fraction in facets)
 					{
 						int fractionDigit = 0;
-						if (int.TryParse(fraction.Value, out fractionDigit) && fractionDigit != split[1].Length)
+						if (int.TryParse(fraction.Value, out fractionDigit) && split.Length == 2 && fractionDigit < split[1].Length)
 						{
 							this.validationResults.Add(new ValidationResult(ErrorLevel.Error, string.Format(Translator.GetString("strTheFractionDigitIsNotCorrectFormat"), Translator.GetString($"strAbsence{propertyName}"), this, propertyName)));
 							result = false;
