@@ -14,7 +14,7 @@ namespace Telbebex.Accounting.Modules.RTDServer
         {
             DebugMode = false;
 
-            ProductIdentifiers identifiers = new Accounting.Core.Common.ProductIdentifiers();
+            ProductIdentifiers identifiers = new ProductIdentifiers();
             config = new Configuration(identifiers.ConfigFilePath, identifiers.ConfigFileName);
             database = new Database(config.ApplicationConnectionString);
         }
@@ -41,7 +41,7 @@ namespace Telbebex.Accounting.Modules.RTDServer
                     bool isColumn = IsColumn(query);
                     bool isFirstColumn = IsFirstColumn(query);
 
-                    if (query.ToLower().Contains(@"select rownum"))
+                    if (query.Contains(@"select rownum"))
                     {
                         result = RowNumResult(query);
                     }
@@ -53,7 +53,7 @@ namespace Telbebex.Accounting.Modules.RTDServer
 
                         query = GenerateSQL(query, values);
 
-                        result = BuildColumnData((List<object>)database.ExecuteColumn(query));
+                        result = BuildColumnData(database.ExecuteColumn(query));
                     }
 
                     if (isColumn)
