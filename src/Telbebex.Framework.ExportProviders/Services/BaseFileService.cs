@@ -57,28 +57,28 @@ namespace Telbebex.Framework.ExportProviders.Services
 		/// <returns> indicating a successful save </returns>
 		public bool? Append(string fileName, string value, EncodingTypes encodingType = EncodingTypes.OEM866, char fileEndSymbol = '\0')
 		{
-			var fileUploader = new OpenFileDialog();
+			var openFileDialog = new OpenFileDialog();
 			if (fileName.Length > 0)
 			{
-				fileUploader.DefaultExt = "." + fileName.Substring(fileName.Length - 3);
+				openFileDialog.DefaultExt = "." + fileName.Substring(fileName.Length - 3);
 				FileInfo file = new FileInfo(fileName);
 				if (file.Directory != null)
 				{
-					fileUploader.InitialDirectory = file.Directory.FullName;
+					openFileDialog.InitialDirectory = file.Directory.FullName;
 				}
 				else
 				{
-					fileUploader.InitialDirectory = fileName;
+					openFileDialog.InitialDirectory = fileName;
 				}
 
-				fileUploader.FileName = fileName;
+				openFileDialog.FileName = fileName;
 			}
 
-			bool? result = fileUploader.ShowDialog();
+			bool? result = openFileDialog.ShowDialog();
 
 			if (result == true)
 			{
-				var fileToSave = fileUploader.FileName;
+				var fileToSave = openFileDialog.FileName;
 				if (fileToSave.Length == 0)
 				{
 					return false;
@@ -86,7 +86,7 @@ namespace Telbebex.Framework.ExportProviders.Services
 
 				int fileSize = 0;
 				int readbytes = 0;
-				byte[] stackByteArray;
+				byte[] existingByteArray;
 				byte[] resultByteArray;
 				string resultString;
 
@@ -107,11 +107,11 @@ namespace Telbebex.Framework.ExportProviders.Services
 						fileSize -= n;
 					}
 
-					stackByteArray = fileByteArray.Where(b => b != fileEndSymbol).ToArray();
-					fileSize = stackByteArray.Length;
+					existingByteArray = fileByteArray.Where(b => b != fileEndSymbol).ToArray();
+					fileSize = existingByteArray.Length;
 				}
 
-				resultByteArray = Combine(stackByteArray, Encoding.GetEncoding(866).GetBytes(value));
+				resultByteArray = Combine(existingByteArray, Encoding.GetEncoding(866).GetBytes(value));
 
 				resultString = Encoding.GetEncoding(866).GetString(resultByteArray);
 				this.WriteToFile(fileToSave, resultString, encodingType, false);
@@ -171,19 +171,19 @@ namespace Telbebex.Framework.ExportProviders.Services
 		/// <returns> indicating a successful save </returns>
 		public bool? Save(string fileName, XElement xmlElement)
 		{
-			var fileDownd = new SaveFileDialog();
-			fileDownd.FileName = fileName;
+			var saveFileDialog = new SaveFileDialog();
+			saveFileDialog.FileName = fileName;
 
 			if (fileName.Length == 0)
 			{
 				return false;
 			}
 
-			fileDownd.DefaultExt = "." + fileName.Substring(fileName.Length - 3);
-			bool? dialogResult = fileDownd.ShowDialog();
+			saveFileDialog.DefaultExt = "." + fileName.Substring(fileName.Length - 3);
+			bool? dialogResult = saveFileDialog.ShowDialog();
 			if (dialogResult == true)
 			{
-				xmlElement.Save(fileDownd.FileName);
+				xmlElement.Save(saveFileDialog.FileName);
 			}
 
 			return dialogResult;
@@ -200,19 +200,19 @@ namespace Telbebex.Framework.ExportProviders.Services
 		/// </returns>
 		public bool? Save(string fileName, string fileText, EncodingTypes encodingType = EncodingTypes.OEM866)
 		{
-			var fileDownd = new SaveFileDialog();
-			fileDownd.FileName = fileName;
+			var saveFileDialog = new SaveFileDialog();
+			saveFileDialog.FileName = fileName;
 
 			if (fileName.Length == 0)
 			{
 				return false;
 			}
 
-			fileDownd.DefaultExt = "." + fileName.Substring(fileName.Length - 3);
-			bool? dialogResult = fileDownd.ShowDialog();
+			saveFileDialog.DefaultExt = "." + fileName.Substring(fileName.Length - 3);
+			bool? dialogResult = saveFileDialog.ShowDialog();
 			if (dialogResult == true)
 			{
-				this.WriteToFile(fileDownd.FileName, fileText, encodingType, false);
+				this.WriteToFile(saveFileDialog.FileName, fileText, encodingType, false);
 			}
 
 			return dialogResult;
@@ -231,8 +231,8 @@ namespace Telbebex.Framework.ExportProviders.Services
 		/// <exception cref="Exception"></exception>
 		public bool? Save(string filePath, string fileName, string fileText, EncodingTypes encodingType = EncodingTypes.OEM866)
 		{
-			var fileDownd = new SaveFileDialog();
-			fileDownd.FileName = fileName;
+			var saveFileDialog = new SaveFileDialog();
+			saveFileDialog.FileName = fileName;
 
 			if (fileName.Length == 0)
 			{
@@ -242,22 +242,22 @@ namespace Telbebex.Framework.ExportProviders.Services
 			string ext = fileName.Substring(fileName.Length - 3);
 			if (ext.Substring(0, 1) == ".")
 			{
-				fileDownd.DefaultExt = ext;
+				saveFileDialog.DefaultExt = ext;
 			}
 			else
 			{
-				fileDownd.DefaultExt = "." + ext;
+				saveFileDialog.DefaultExt = "." + ext;
 			}
 
 			if (filePath.Length > 0)
 			{
-				fileDownd.InitialDirectory = filePath;
+				saveFileDialog.InitialDirectory = filePath;
 			}
 
 			bool? dialogResult;
 			try
 			{
-				dialogResult = fileDownd.ShowDialog();
+				dialogResult = saveFileDialog.ShowDialog();
 			}
 			catch (Exception)
 			{
@@ -266,7 +266,7 @@ namespace Telbebex.Framework.ExportProviders.Services
 
 			if (dialogResult == true)
 			{
-				this.WriteToFile(fileDownd.FileName, fileText, encodingType, false);
+				this.WriteToFile(saveFileDialog.FileName, fileText, encodingType, false);
 			}
 
 			return dialogResult;

@@ -1,7 +1,6 @@
 namespace Telbebex.Framework.ExportProviders.Services
 {
 	using System.Collections.Generic;
-	using System.Xml;
 	using Telbebex.Framework.Core.Common;
 	using Telbebex.Framework.Core.Interfaces.Services;
 	using Telbebex.Framework.ExportProviders.ViewModel;
@@ -19,8 +18,6 @@ namespace Telbebex.Framework.ExportProviders.Services
 		/// <returns>An empty string.</returns>
 		public string CreateFileContent(IList<IDictionary<string, object>> dictionaries)
 		{
-			XmlDocument document = new XmlDocument();
-
 			return string.Empty;
 		}
 	}

@@ -169,8 +169,8 @@ namespace Telbebex.Framework.ExportProviders.Services
 			{
 				foreach (var maxInclusiveFacet in maxInclusiveFacets)
 				{
-					int maxInclisive = 0;
-					if (int.TryParse(maxInclusiveFacet.Value, out maxInclisive) && maxInclisive < validated)
+					int maxInclusive = 0;
+					if (int.TryParse(maxInclusiveFacet.Value, out maxInclusive) && maxInclusive < validated)
 					{
 						this.validationResults.Add(new ValidationResult(ErrorLevel.Error, string.Format(Translator.GetString("strTheValueIsGreaterThanTheMaxValue"), Translator.GetString($"strAbsence{propertyName}"), this, propertyName)));
 						result = false;
@@ -237,12 +237,12 @@ namespace Telbebex.Framework.ExportProviders.Services
 				}
 			}
 			
-			var pattenFacets = restriction.Facets.OfType<XmlSchemaPatternFacet>();
-			if (pattenFacets.Any())
+			var patternFacets = restriction.Facets.OfType<XmlSchemaPatternFacet>();
+			if (patternFacets.Any())
 			{
-				foreach (var pattenFacet in pattenFacets)
+				foreach (var patternFacet in patternFacets)
 				{
-					if (!Regex.IsMatch(valueToBeValidated, @"\A(?:" + pattenFacet.Value + @")\z"))
+					if (!Regex.IsMatch(valueToBeValidated, @"\A(?:" + patternFacet.Value + @")\z"))
 					{
 						this.validationResults.Add(new ValidationResult(ErrorLevel.Error, string.Format(Translator.GetString("strTheStringDoesNotMatchThePatern"), Translator.GetString($"strAbsence{propertyName}"), this, propertyName)));
 						result = false;
@@ -291,16 +291,16 @@ namespace Telbebex.Framework.ExportProviders.Services
 		private bool ValidateDecimal(string propertyName, string valueToBeValidated, XmlSchemaSimpleTypeRestriction restriction)
 		{
 			var result = true;
-			var minInclusiveFacets = restriction.Facets.OfType<XmlSchemaMinExclusiveFacet>();
-			if (minInclusiveFacets.Any())
+			var minExclusiveFacets = restriction.Facets.OfType<XmlSchemaMinExclusiveFacet>();
+			if (minExclusiveFacets.Any())
 			{
 				decimal validated = default(decimal);
 				if (decimal.TryParse(valueToBeValidated, out validated))
 				{
-					foreach (var minInclusiveFacet in minInclusiveFacets)
+					foreach (var minExclusiveFacet in minExclusiveFacets)
 					{
-						decimal minInclusive = default(decimal);
-						if (decimal.TryParse(minInclusiveFacet.Value, out minInclusive) && validated <= minInclusive)
+						decimal minExclusive = default(decimal);
+						if (decimal.TryParse(minExclusiveFacet.Value, out minExclusive) && validated <= minExclusive)
 						{
 							this.validationResults.Add(new ValidationResult(ErrorLevel.Error, string.Format(Translator.GetString("strTheDecimalValueIsLessThanMinWalue"), Translator.GetString($"strAbsence{propertyName}"), this, propertyName)));
 							result = false;
@@ -424,7 +424,7 @@ namespace Telbebex.Framework.ExportProviders.Services
 
 			if (xmlSchemaObject as XmlSchemaChoice != null)
 			{
-				this.AddRestrictionFromChoise(xmlSchemaObject as XmlSchemaChoice);
+				this.AddRestrictionFromChoice(xmlSchemaObject as XmlSchemaChoice);
 			}
 
 			if (xmlSchemaObject as XmlSchemaSequence != null)
@@ -434,10 +434,10 @@ namespace Telbebex.Framework.ExportProviders.Services
 		}
 
 		/// <summary>
-		/// Adds the restriction from choise.
+		/// Adds the restriction from choice.
 		/// </summary>
 		/// <param name="xmlSchemaChoice">The XML schema choice.</param>
-		private void AddRestrictionFromChoise(XmlSchemaChoice xmlSchemaChoice)
+		private void AddRestrictionFromChoice(XmlSchemaChoice xmlSchemaChoice)
 		{
 			this.AddRestrictionFromItemsCollection(xmlSchemaChoice.Items);
 		}

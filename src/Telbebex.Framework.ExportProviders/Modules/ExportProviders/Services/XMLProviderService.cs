@@ -19,7 +19,7 @@ namespace Telbebex.Framework.Modules.ExportProviders.Services
 
         #endregion
 
-        #region Public methodss
+        #region Public methods
 
         [Unity.InjectionConstructor]
         public XMLProviderService(XElement xmlElement)
@@ -44,7 +44,6 @@ namespace Telbebex.Framework.Modules.ExportProviders.Services
         public IList<IDictionary<string, object>> FormatDictionaryValues(IList<IDictionary<string, object>> dictionaries)
         {
             var dataFields = exportObject.Element("DataFields");
-            string endOfFile;
             string endOfFileResult = string.Empty;
 
             if (exportObject.Element("EndOfFile") != null)
@@ -64,12 +63,12 @@ namespace Telbebex.Framework.Modules.ExportProviders.Services
 
                     if (dict.ContainsKey(fieldName))
                     {
-                        endOfFile = string.Empty;
+                        string formattedField = string.Empty;
 
                         var fieldValue = dict[fieldName] == null ? string.Empty : dict[fieldName].ToString();
                         XMLFieldAttibutesModel fieldAttributes = new XMLFieldAttibutesModel(field);
-                        endOfFile += fieldAttributes.Prefix.Replace(@"\r\n", Environment.NewLine).Replace(@"\a60", "<").Replace(@"\a62", ">");
-                        endOfFile += FormatField(
+                        formattedField += fieldAttributes.Prefix.Replace(@"\r\n", Environment.NewLine).Replace(@"\a60", "<").Replace(@"\a62", ">");
+                        formattedField += FormatField(
                             fieldValue,
                             fieldAttributes.FieldType,
                             fieldAttributes.Aligment,
@@ -78,21 +77,20 @@ namespace Telbebex.Framework.Modules.ExportProviders.Services
                             fieldAttributes.Format,
                             fieldAttributes.PadSymbol,
                             fieldAttributes.DefaultValue);
-                        char formfeed = '\f';
-                        endOfFile += fieldAttributes.Suffix.Replace(@"\r\n", Environment.NewLine).Replace(@"\n", "\n").Replace(@"\t", "\t").Replace(@"\ff", formfeed.ToString());
+                        formattedField += fieldAttributes.Suffix.Replace(@"\r\n", Environment.NewLine).Replace(@"\n", "\n").Replace(@"\t", "\t").Replace(@"\ff", "\f");
 
-                        newDict.Add(fieldName, endOfFile);
+                        newDict.Add(fieldName, formattedField);
                     }
                 }
 
                 newDictionaries.Add(newDict);
             }
 
-            if (endOfFileResult.ToString() != string.Empty)
+            if (endOfFileResult != string.Empty)
             {
-                var newDeb = new Dictionary<string, object>();
-                newDeb.Add("EndOfFile", endOfFileResult.ToString().Replace(@"\r\n", Environment.NewLine).Replace(@"\a60", "<").Replace(@"\a62", ">").Replace(@"\a26", '\x1A'.ToString()));
-                newDictionaries.Add(newDeb);
+                var endOfFileDictionary = new Dictionary<string, object>();
+                endOfFileDictionary.Add("EndOfFile", endOfFileResult.Replace(@"\r\n", Environment.NewLine).Replace(@"\a60", "<").Replace(@"\a62", ">").Replace(@"\a26", "\x1A"));
+                newDictionaries.Add(endOfFileDictionary);
             }
 
             return newDictionaries;
@@ -103,7 +101,7 @@ namespace Telbebex.Framework.Modules.ExportProviders.Services
         /// </summary>
         /// <param name="field"></param>
         /// <param name="fieldType">Database field type DateTime, Decimal, Int, Bool, String</param>
-        /// <param name="aligment">Field aligment Right, Left, Center, FixedLenght</param>
+        /// <param name="aligment">Field aligment Right, Left, Center, FixedLength</param>
         /// <param name="separator">Field number separator Comma, CommaWithout, Dot, DotWithout</param>
         /// <param name="length">Field size</param>
         /// <param name="format">Date or number format string</param>
@@ -111,8 +109,6 @@ namespace Telbebex.Framework.Modules.ExportProviders.Services
         /// <param name="defaultValue">Default value, when nothing is entered in field</param>
         public string FormatField(string field, string fieldType, AligmentType aligment, DecimalSeparator separator, int length, string format, char padSymbol, string defaultValue)
         {
-            char paddSymbol = padSymbol;
-
             if (field == null || field == string.Empty)
             {
                 if (defaultValue != null)
@@ -168,13 +164,13 @@ namespace Telbebex.Framework.Modules.ExportProviders.Services
             switch (aligment)
             {
                 case AligmentType.Right:
-                    paddedStr = field.PadRight(length, paddSymbol).Substring(0, length);
+                    paddedStr = field.PadRight(length, padSymbol).Substring(0, length);
                     break;
                 case AligmentType.Left:
-                    paddedStr = field.PadLeft(length, paddSymbol).Substring(0, length);
+                    paddedStr = field.PadLeft(length, padSymbol).Substring(0, length);
                     break;
                 case AligmentType.Center:
-                    paddedStr = field.PadLeft(field.Length + (length - field.Length) / 2, paddSymbol).PadRight(length, paddSymbol).Substring(0, length);
+                    paddedStr = field.PadLeft(field.Length + (length - field.Length) / 2, padSymbol).PadRight(length, padSymbol).Substring(0, length);
                     break;
                 case AligmentType.FixedLength:
                     length = field.Length >= length ? length : field.Length;
