@@ -137,18 +137,18 @@ namespace Telbebex.Accounting.EuroConverter64
 
                 if (_convertTemplates)
                 {
-                    int base2 = progressBase + 10;
-                    _progressReporter.ReportStageProgress("Templates", 0, base2);
+                    int templatesProgress = progressBase + 10;
+                    _progressReporter.ReportStageProgress("Templates", 0, templatesProgress);
                     templateConversionService.ConvertAccountingTemplates();
-                    _progressReporter.ReportStageProgress("Templates", 100, base2 + 10);
+                    _progressReporter.ReportStageProgress("Templates", 100, templatesProgress + 10);
                 }
 
                 if (_convertReschedules)
                 {
-                    int base3 = progressBase + 10 + (_convertTemplates ? 10 : 0);
-                    _progressReporter.ReportStageProgress("Reschedules", 0, base3);
+                    int reschedulesProgress = progressBase + 10 + (_convertTemplates ? 10 : 0);
+                    _progressReporter.ReportStageProgress("Reschedules", 0, reschedulesProgress);
                     _container.Resolve<IAccountingReschedulesEuroConversionService>().ConvertAccountingReschedulesToEuro();
-                    _progressReporter.ReportStageProgress("Reschedules", 100, base3 + 10);
+                    _progressReporter.ReportStageProgress("Reschedules", 100, reschedulesProgress + 10);
                 }
 
                 var differenceAccountNumber = _accountRelations.FirstOrDefault(a => a.Description == "Сметка за обиране на разлики")?.AccountEurNumber;
@@ -301,9 +301,9 @@ namespace Telbebex.Accounting.EuroConverter64
 
             var existingPairsByCompanyID = allCompanyAccounts
             .GroupBy(ca => ca.CompanyID)
-            .ToDictionary(g => g.Key, g => new System.Collections.Generic.HashSet<int>(g.Select(ca => ca.AccountID)));
+            .ToDictionary(g => g.Key, g => new HashSet<int>(g.Select(ca => ca.AccountID)));
 
-            var companyAccountsToInsert = new System.Collections.Generic.List<(int CompanyID, int AccountID)>();
+            var companyAccountsToInsert = new List<(int CompanyID, int AccountID)>();
 
             foreach (var account in matchingAccounts)
             {
@@ -318,7 +318,7 @@ namespace Telbebex.Accounting.EuroConverter64
 
                     if (!existingPairsByCompanyID.TryGetValue(company.CompanyID, out var existingAccounts))
                     {
-                        existingAccounts = new System.Collections.Generic.HashSet<int>();
+                        existingAccounts = new HashSet<int>();
                         existingPairsByCompanyID[company.CompanyID] = existingAccounts;
                     }
 
@@ -336,7 +336,7 @@ namespace Telbebex.Accounting.EuroConverter64
         }
 
 
-        private void BulkInsertCompanyAccounts(System.Collections.Generic.List<(int CompanyID, int AccountID)> companyAccountsToInsert)
+        private void BulkInsertCompanyAccounts(List<(int CompanyID, int AccountID)> companyAccountsToInsert)
         {
             if (companyAccountsToInsert == null || !companyAccountsToInsert.Any())
             {
@@ -452,14 +452,14 @@ namespace Telbebex.Accounting.EuroConverter64
                 .Where(b => accountsHashSet.Contains(b.Account))
                 .ToList();
 
-            var accountingIdsHashSet = oldInitialBalances
+            var accountingIds = oldInitialBalances
                 .Select(b => b.AccountingID)
                 .Union(newInitialBalances.Select(b => b.AccountingID))
                 .Distinct()
                 .ToList();
 
             var newBalancesAccountingDetails = accountingDatabaseService
-                .GetInitialBalanceAccountingDetailsWithCurrencyDetails(accountingIdsHashSet, financialYear, true);
+                .GetInitialBalanceAccountingDetailsWithCurrencyDetails(accountingIds, financialYear, true);
 
             var accountingDetailsByAccountingId = oldBalancesAccountingDetailsById.Concat(newBalancesAccountingDetails.Where(d => !oldBalancesAccountingDetailsById.ContainsKey(d.Key)))
                 .ToDictionary(gvp => gvp.Key, gvp => gvp.Value);
@@ -513,7 +513,7 @@ namespace Telbebex.Accounting.EuroConverter64
             accountingDatabaseService.SaveChanges();
         }
 
-        private String GetAccountInitialBalanceKey(IAccountInitialBalance accountInitialBalance, Dictionary<int, List<IAccountingDetail>> accountingDetailsByAccountingId)
+        private string GetAccountInitialBalanceKey(IAccountInitialBalance accountInitialBalance, Dictionary<int, List<IAccountingDetail>> accountingDetailsByAccountingId)
         {
             var amount = 0m;
             var refAmount = 0m;

@@ -114,7 +114,7 @@ namespace Telbebex.Accounting.EuroConverter64
                 // Ignore errors
             }
 
-            return (int?)null;
+            return null;
         }
 
         /// <summary>

@@ -6,7 +6,7 @@ namespace Telbebex.Accounting.EuroConverter64
 	/// <summary>
 	/// Проста имплементация на ICustomExceptionHandler, която не показва диалогови прозорци.
 	/// </summary>
-	internal class SimpleExceptionHandler : Framework.Core.Interfaces.Common.ICustomExceptionHandler
+	internal class SimpleExceptionHandler : ICustomExceptionHandler
 	{
 		public bool HandleException(Exception exception, string policyName)
 		{
