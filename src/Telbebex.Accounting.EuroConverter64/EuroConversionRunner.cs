@@ -218,13 +218,13 @@ namespace Telbebex.Accounting.EuroConverter64
             var allAccounts = chartOfAccountsService.GetAllAccounts(false);
             var allAccountsEur = chartOfAccountsService.GetAllAccounts(true);
 
-            var accountRelationIds = allAccounts
+            var differenceCollectingAccountIds = allAccounts
                 .Where(a => a.AccountCategory != null && a.AccountCategory.TypeIdentifier == AccountCategoryType.CurrencyDifferenceCollecting)
                 .Select(a => a.AccountID);
 
             foreach (var levaAccount in allAccounts)
             {
-                if (accountRelationIds.Contains(levaAccount.AccountID))
+                if (differenceCollectingAccountIds.Contains(levaAccount.AccountID))
                 {
                     continue;
                 }
